@@ -169,11 +169,13 @@ public sealed class MachineIdentityAccessTokenProvider : IDravonixAccessTokenPro
             }
 
             _cachedToken = credentialResponse.Token;
-            // A missing expiresAt deserializes to default, so a 5-minute lifetime is assumed. The
-            // value is always treated as UTC, whatever its Kind.
+            // A missing expiresAt deserializes to default, so a 5-minute lifetime is assumed. A value
+            // with an offset arrives as local time and is converted; one without is treated as UTC.
             _cachedTokenExpiresAt = credentialResponse.ExpiresAt == default
                 ? DateTimeOffset.UtcNow.AddMinutes(5)
-                : new DateTimeOffset(DateTime.SpecifyKind(credentialResponse.ExpiresAt, DateTimeKind.Utc));
+                : credentialResponse.ExpiresAt.Kind == DateTimeKind.Local
+                    ? new DateTimeOffset(credentialResponse.ExpiresAt.ToUniversalTime())
+                    : new DateTimeOffset(DateTime.SpecifyKind(credentialResponse.ExpiresAt, DateTimeKind.Utc));
 
             return _cachedToken;
         }

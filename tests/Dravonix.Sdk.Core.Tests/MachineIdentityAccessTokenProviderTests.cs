@@ -50,6 +50,30 @@ public class MachineIdentityAccessTokenProviderTests
     }
 
     [Fact]
+    public async Task ExpiryWithAnOffset_IsHonouredOutsideUtc()
+    {
+        var expiresAt = DateTimeOffset.UtcNow.AddSeconds(30).ToOffset(TimeSpan.FromHours(2));
+        var handler = new RecordingHandler(_ => TestSdk.Json(200, $$"""{"token":"tok","expiresAt":"{{expiresAt:O}}"}"""));
+        using var provider = TestSdk.Build(handler);
+        var tokens = provider.GetRequiredService<IDravonixAccessTokenProvider>();
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Etc/GMT-10");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            await tokens.GetAccessTokenAsync();
+            await tokens.GetAccessTokenAsync();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+
+        Assert.Equal(2, handler.Requests.Count);
+    }
+
+    [Fact]
     public async Task ConcurrentCallers_ShareOneAcquisition()
     {
         var release = new TaskCompletionSource();
