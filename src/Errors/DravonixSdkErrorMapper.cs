@@ -46,45 +46,45 @@ public static class DravonixSdkErrorMapper
             "INVALID_MACHINE_CREDENTIAL" or
             "TOKEN_EXPIRED" or
             "INVALID_AUDIENCE" or
-            "CLIENT_SUSPENDED" => "AUTHENTICATION_REQUIRED",
+            "CLIENT_SUSPENDED" => DravonixSdkErrorCodes.AuthenticationRequired,
 
             "SUBSCRIPTION_NOT_ACTIVE" or
             "INSUFFICIENT_SCOPE" or
             "DELEGATION_EXPIRED" or
             "DELEGATION_REVOKED" or
             "TENANT_ACCESS_DENIED" or
-            "ENTITLEMENT_EXCEEDED" => "PERMISSION_DENIED",
+            "ENTITLEMENT_EXCEEDED" => DravonixSdkErrorCodes.PermissionDenied,
 
-            "ANALYTICS_QUOTA_UNAVAILABLE" => "TRANSIENT_FAILURE",
-            "TENANT_MISMATCH" => "TENANT_MISMATCH",
+            "ANALYTICS_QUOTA_UNAVAILABLE" => DravonixSdkErrorCodes.TransientFailure,
+            "TENANT_MISMATCH" => DravonixSdkErrorCodes.TenantMismatch,
             "RESOURCE_LIMIT_EXCEEDED" or
             "SPENDING_LIMIT_EXCEEDED" or
             "RATE_LIMIT_EXCEEDED" or
-            "ANALYTICS_QUOTA_EXCEEDED" => "RESOURCE_LIMIT_EXCEEDED",
+            "ANALYTICS_QUOTA_EXCEEDED" => DravonixSdkErrorCodes.ResourceLimitExceeded,
 
             "IDEMPOTENCY_KEY_CONFLICT" or
             "PROVISIONING_IN_PROGRESS" or
-            "PROVISIONING_CONFLICT" => "CONFLICT",
+            "PROVISIONING_CONFLICT" => DravonixSdkErrorCodes.Conflict,
 
             "COMPLIANCE_REVIEW_REQUIRED" or
             "PROVISIONING_FAILED" or
-            "VERIFICATION_REQUIRED" => "CONFLICT",
+            "VERIFICATION_REQUIRED" => DravonixSdkErrorCodes.Conflict,
 
             _ => statusCode switch
             {
-                HttpStatusCode.Unauthorized => "AUTHENTICATION_REQUIRED",
-                HttpStatusCode.Forbidden => "PERMISSION_DENIED",
-                HttpStatusCode.NotFound => "NOT_FOUND",
-                HttpStatusCode.Conflict => "CONFLICT",
-                HttpStatusCode.RequestEntityTooLarge => "INVALID_REQUEST",
-                HttpStatusCode.TooManyRequests => "RESOURCE_LIMIT_EXCEEDED",
-                HttpStatusCode.BadRequest => "INVALID_REQUEST",
-                HttpStatusCode.UnprocessableEntity => "INVALID_REQUEST",
-                HttpStatusCode.ServiceUnavailable => "TRANSIENT_FAILURE",
-                HttpStatusCode.BadGateway => "TRANSIENT_FAILURE",
-                HttpStatusCode.GatewayTimeout => "TRANSIENT_FAILURE",
-                _ when (int)statusCode >= 500 => "TRANSIENT_FAILURE",
-                _ => "UNEXPECTED"
+                HttpStatusCode.Unauthorized => DravonixSdkErrorCodes.AuthenticationRequired,
+                HttpStatusCode.Forbidden => DravonixSdkErrorCodes.PermissionDenied,
+                HttpStatusCode.NotFound => DravonixSdkErrorCodes.NotFound,
+                HttpStatusCode.Conflict => DravonixSdkErrorCodes.Conflict,
+                HttpStatusCode.RequestEntityTooLarge => DravonixSdkErrorCodes.InvalidRequest,
+                HttpStatusCode.TooManyRequests => DravonixSdkErrorCodes.ResourceLimitExceeded,
+                HttpStatusCode.BadRequest => DravonixSdkErrorCodes.InvalidRequest,
+                HttpStatusCode.UnprocessableEntity => DravonixSdkErrorCodes.InvalidRequest,
+                HttpStatusCode.ServiceUnavailable => DravonixSdkErrorCodes.TransientFailure,
+                HttpStatusCode.BadGateway => DravonixSdkErrorCodes.TransientFailure,
+                HttpStatusCode.GatewayTimeout => DravonixSdkErrorCodes.TransientFailure,
+                _ when (int)statusCode >= 500 => DravonixSdkErrorCodes.TransientFailure,
+                _ => DravonixSdkErrorCodes.Unexpected
             }
         };
     }

@@ -26,5 +26,5 @@ public sealed class DravonixSdkException(
     /// Retry in both the transport and the dispatcher depends only on this; adding a code here
     /// changes both.
     /// </summary>
-    public bool IsRetryable => Code is "TRANSIENT_FAILURE" or "RESOURCE_LIMIT_EXCEEDED";
+    public bool IsRetryable => Code is DravonixSdkErrorCodes.TransientFailure or DravonixSdkErrorCodes.ResourceLimitExceeded;
 }

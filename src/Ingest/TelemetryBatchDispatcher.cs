@@ -45,7 +45,7 @@ public sealed class TelemetryBatchDispatcher
         if (maxBatchSize <= 0)
         {
             throw new DravonixSdkException(
-                "INVALID_REQUEST",
+                DravonixSdkErrorCodes.InvalidRequest,
                 "The ingest batch size must be positive (fail-closed: no unbounded batches).");
         }
 

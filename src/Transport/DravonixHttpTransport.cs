@@ -64,7 +64,7 @@ public sealed class DravonixHttpTransport : IDravonixTransport, IDisposable
         if (string.IsNullOrWhiteSpace(body))
         {
             throw new DravonixSdkException(
-                "UNEXPECTED",
+                DravonixSdkErrorCodes.Unexpected,
                 $"The Dravonix API returned an empty response for {request.Method} {request.Path}.");
         }
 
@@ -74,7 +74,7 @@ public sealed class DravonixHttpTransport : IDravonixTransport, IDisposable
             if (value is null)
             {
                 throw new DravonixSdkException(
-                    "UNEXPECTED",
+                    DravonixSdkErrorCodes.Unexpected,
                     $"The Dravonix API response could not be deserialized for {request.Method} {request.Path}.");
             }
 
@@ -83,7 +83,7 @@ public sealed class DravonixHttpTransport : IDravonixTransport, IDisposable
         catch (System.Text.Json.JsonException ex)
         {
             throw new DravonixSdkException(
-                "UNEXPECTED",
+                DravonixSdkErrorCodes.Unexpected,
                 $"The Dravonix API response was not valid for {request.Method} {request.Path}.",
                 innerException: ex);
         }
@@ -123,7 +123,7 @@ public sealed class DravonixHttpTransport : IDravonixTransport, IDisposable
                 if (!ShouldRetryTransient(attempt, null))
                 {
                     throw new DravonixSdkException(
-                        "TRANSIENT_FAILURE",
+                        DravonixSdkErrorCodes.TransientFailure,
                         $"The Dravonix API could not be reached for {request.Method} {request.Path}.",
                         innerException: ex);
                 }
@@ -135,7 +135,7 @@ public sealed class DravonixHttpTransport : IDravonixTransport, IDisposable
             catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested)
             {
                 throw new DravonixSdkException(
-                    "TRANSIENT_FAILURE",
+                    DravonixSdkErrorCodes.TransientFailure,
                     $"The request to {request.Method} {request.Path} timed out.",
                     innerException: ex);
             }
