@@ -194,9 +194,9 @@ public sealed class MachineIdentityAccessTokenProvider : IDravonixAccessTokenPro
         };
     }
 
-    private static Dictionary<string, string?> ReadHeaders(HttpResponseMessage response)
+    private static Dictionary<string, string> ReadHeaders(HttpResponseMessage response)
     {
-        var headers = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var header in response.Headers)
         {
             // Repeated values of one header are joined with commas, and keys compare
