@@ -21,11 +21,11 @@ public static class DravonixSdkErrorMapper
         var correlationId = ReadCorrelationId(headers);
         var retryAfter = ReadRetryAfter(headers);
 
-        (string? PlatformCode, string Message) = ExtractEnvelope(statusCode, responseBody, correlationId);
+        var (platformCode, message) = ExtractEnvelope(statusCode, responseBody, correlationId);
 
         return new DravonixSdkException(
-            MapPlatformCodeToSdkCode(PlatformCode, statusCode),
-            Message,
+            MapPlatformCodeToSdkCode(platformCode, statusCode),
+            message,
             (int)statusCode,
             correlationId,
             retryAfter);
