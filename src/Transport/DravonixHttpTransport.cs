@@ -111,7 +111,7 @@ public sealed class DravonixHttpTransport : IDravonixTransport, IDisposable
 
             // A fresh message and token on every attempt, since a sent HttpRequestMessage cannot
             // be sent again.
-            using var message = await BuildRequestMessage(request).ConfigureAwait(false);
+            using var message = await BuildRequestMessageAsync(request).ConfigureAwait(false);
 
             HttpResponseMessage response;
             try
@@ -168,7 +168,7 @@ public sealed class DravonixHttpTransport : IDravonixTransport, IDisposable
         }
     }
 
-    private async Task<HttpRequestMessage> BuildRequestMessage(DravonixSdkRequest request)
+    private async Task<HttpRequestMessage> BuildRequestMessageAsync(DravonixSdkRequest request)
     {
         var accessToken = await _tokenProvider.GetAccessTokenAsync().ConfigureAwait(false);
 
